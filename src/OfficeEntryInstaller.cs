@@ -258,6 +258,7 @@ namespace OfficeEntry.Installer
 
         private void LOG(string programFilesDir, string message)
         {
+            File.AppendAllText(programFilesDir + "installer.log", message + Environment.NewLine);
         }
 
         protected override void Dispose(bool disposing)
