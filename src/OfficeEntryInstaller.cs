@@ -93,45 +93,43 @@ namespace OfficeEntry.Installer
         {
             base.Install(stateSaver);
 
+            String prefsNodeName = @"SOFTWARE\JavaSoft\Prefs\ixberex\office";
+            String installationDirectoryKeyName = "installation_directory";
+            String programFilesDir = Context.Parameters["programFilesDir"].Trim();
+            String databaseDirectoryKeyName = "database_directory";
+            String databaseDir = Context.Parameters["databaseDir"].Trim();
+            String versionKeyName = "version";
+            String version = Context.Parameters["Version"].Trim();
+
+            // Registry key to find IxbeRex Office
+            RegistryKey localMachine = null;
+
+            // x86
+            localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+            if (localMachine != null)
             {
-                String prefsNodeName = @"SOFTWARE\JavaSoft\Prefs\ixberex\office";
-                String installationDirectoryKeyName = "installation_directory";
-                String programFilesDir = Context.Parameters["programFilesDir"].Trim();
-                String databaseDirectoryKeyName = "database_directory";
-                String databaseDir = Context.Parameters["databaseDir"].Trim();
-                String versionKeyName = "version";
-                String version = Context.Parameters["Version"].Trim();
+                RegistryKey prefKey = localMachine.CreateSubKey(prefsNodeName);
 
-                // Registry key to find IxbeRex Office
-                RegistryKey localMachine = null;
+                prefKey.SetValue(installationDirectoryKeyName, programFilesDir);
+                prefKey.SetValue(databaseDirectoryKeyName, databaseDir);
+                prefKey.SetValue(versionKeyName, version);
 
-                // x86
-                localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                if (localMachine != null)
-                {
-                    RegistryKey prefKey = localMachine.CreateSubKey(prefsNodeName);
+                prefKey.Close();
+                localMachine.Close();
+            }
 
-                    prefKey.SetValue(installationDirectoryKeyName, programFilesDir);
-                    prefKey.SetValue(databaseDirectoryKeyName, databaseDir);
-                    prefKey.SetValue(versionKeyName, version);
+            // x64
+            localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            if (localMachine != null)
+            {
+                RegistryKey prefKey = localMachine.CreateSubKey(prefsNodeName);
 
-                    prefKey.Close();
-                    localMachine.Close();
-                }
+                prefKey.SetValue(installationDirectoryKeyName, programFilesDir);
+                prefKey.SetValue(databaseDirectoryKeyName, databaseDir);
+                prefKey.SetValue(versionKeyName, version);
 
-                // x64
-                localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                if (localMachine != null)
-                {
-                    RegistryKey prefKey = localMachine.CreateSubKey(prefsNodeName);
-
-                    prefKey.SetValue(installationDirectoryKeyName, programFilesDir);
-                    prefKey.SetValue(databaseDirectoryKeyName, databaseDir);
-                    prefKey.SetValue(versionKeyName, version);
-
-                    prefKey.Close();
-                    localMachine.Close();
-                }
+                prefKey.Close();
+                localMachine.Close();
             }
         }
 
@@ -190,11 +188,9 @@ namespace OfficeEntry.Installer
                                   " -srcDatabase " + QuoteArgument(databaseSrcDir) +
                                   " -dstDatabase " + QuoteArgument(databaseDestDir);
                 ProcessStartInfo startInfo = new ProcessStartInfo(javaPath, javaArgs);
-                {
-                    startInfo.CreateNoWindow = true;
-                    startInfo.UseShellExecute = false;
-                    startInfo.WorkingDirectory = programFilesDir + "\\bin\\migration";
-                }
+                startInfo.CreateNoWindow = true;
+                startInfo.UseShellExecute = false;
+                startInfo.WorkingDirectory = programFilesDir + "\\bin\\migration";
 
                 Process process = Process.Start(startInfo);
                 if (process == null)
