@@ -40,7 +40,7 @@ namespace OfficeEntry.Installer
             dSecurity.ModifyAccessRule(AccessControlModification.Set, accessRule, out result);
             if (!result)
                 throw new InvalidOperationException("Failed to give permission to all users for path " + programDataDir);
-            FileSystemAccessRule accessRule2 =
+            FileSystemAccessRule inheritedAccessRule =
                 new FileSystemAccessRule(
                     sid,
                     FileSystemRights.FullControl,
@@ -48,7 +48,7 @@ namespace OfficeEntry.Installer
                     PropagationFlags.InheritOnly,
                     AccessControlType.Allow);
             bool modified;
-            dSecurity.ModifyAccessRule(AccessControlModification.Add, accessRule2, out modified);
+            dSecurity.ModifyAccessRule(AccessControlModification.Add, inheritedAccessRule, out modified);
             if (!modified)
                 throw new InvalidOperationException("Failed to give permission inheritance to all users for " + programDataDir);
             dinfo.SetAccessControl(dSecurity);
@@ -59,16 +59,16 @@ namespace OfficeEntry.Installer
                 string databaseSrcDir = null;
 
                 // IxbeRex Entry 1.1.1 or older
-                string hibernateCfgFile = "C:\\Program Files\\IxbeRex Office Entry\\Database";
-                if (File.Exists(hibernateCfgFile))
-                    databaseSrcDir = File.ReadAllText(hibernateCfgFile);
+                string databaseDirFile = "C:\\Program Files\\IxbeRex Office Entry\\Database";
+                if (File.Exists(databaseDirFile))
+                    databaseSrcDir = File.ReadAllText(databaseDirFile);
 
                 // IxbeRex Entry 1.1.1 or older(x86)
                 if (databaseSrcDir == null)
                 {
-                    hibernateCfgFile = "C:\\Program Files (x86)\\IxbeRex Office Entry\\Database";
-                    if (File.Exists(hibernateCfgFile))
-                        databaseSrcDir = File.ReadAllText(hibernateCfgFile);
+                    databaseDirFile = "C:\\Program Files (x86)\\IxbeRex Office Entry\\Database";
+                    if (File.Exists(databaseDirFile))
+                        databaseSrcDir = File.ReadAllText(databaseDirFile);
                 }
 
                 // IxbeRex Entry 1.1.2 or newer
@@ -217,14 +217,14 @@ namespace OfficeEntry.Installer
                 RegistryKey jreKey = localMachine.OpenSubKey(@"SOFTWARE\JavaSoft\Java Runtime Environment");
                 if (jreKey != null)
                 {
-                    String currentVersionKey = jreKey.GetValue("CurrentVersion").ToString();
-                    if (currentVersionKey != null)
+                    String currentVersion = jreKey.GetValue("CurrentVersion").ToString();
+                    if (currentVersion != null)
                     {
-                        RegistryKey currentVersionKeyValue = jreKey.OpenSubKey(currentVersionKey);
-                        if (currentVersionKeyValue != null)
+                        RegistryKey currentVersionKey = jreKey.OpenSubKey(currentVersion);
+                        if (currentVersionKey != null)
                         {
-                            javaDir = currentVersionKeyValue.GetValue("JavaHome").ToString();
-                            currentVersionKeyValue.Close();
+                            javaDir = currentVersionKey.GetValue("JavaHome").ToString();
+                            currentVersionKey.Close();
                         }
                     }
                     jreKey.Close();
